@@ -13,14 +13,14 @@ namespace Melmedex.Study.Asm.KinematicServices.Utilities
     /// <summary>
     /// Utilities for Interactive joint manipulation control.
     /// </summary>
-    public class InteractiveJointUtilities
+    public static class InteractiveJointUtilities
     {
         /// <summary>
         /// Determines if this joint can be manipulated using interactive joint API.
         /// </summary>
         /// <param name="joint">The joint to check for compatibility with interactive joint motion.</param>
         /// <returns>True when joint can be interactively manipulated.</returns>
-        public static bool IsInteractive(Joint joint)
+        public static bool IsInteractive(this Joint joint)
         {
             if (!Features.Current.GetFeatureState("AIM.InteractiveKinematics").IsEnabled)
             {
