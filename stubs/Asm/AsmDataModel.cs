@@ -42,7 +42,7 @@ namespace Melmedex.Study.Asm.DataModel.Interfaces
 
 namespace Melmedex.Study.Asm.DataModel.Connections
 {
-    public enum JointType { Fixed, Revolute, Slider, Cylindrical, Spherical, Planar, General }
+    public enum JointType { Revolute, Slider, Cylindrical, Spherical, General }
 
     public enum GeneralJointRotation { None, FreeX, FreeY, FreeZ, FreeAll }
 
@@ -58,7 +58,6 @@ namespace Melmedex.Study.Asm.DataModel.Connections
             JointType.Slider => new[] { "Translation X" },
             JointType.Cylindrical => new[] { "Translation Z", "Rotation Z" },
             JointType.Spherical => new[] { "Rotation X", "Rotation Y", "Rotation Z" },
-            JointType.Planar => new[] { "Translation X", "Translation Y", "Rotation Z" },
             JointType.General => All.Where((dof, i) => new[]
             {
                 translationX, translationY, translationZ,

@@ -69,11 +69,11 @@ namespace Melmedex.Core.DataSpecs
 {
     public enum ExposureLevel { Hidden, Basic, Public }
 
-    public enum LicenseMode { None, DesignerModel }
+    public enum LicenseMode { DesignerModel }
 
-    public enum SpecUsage { Design, RunTime }
+    public enum SpecUsage { RunTime }
 
-    public enum SpecAccess { ReadOnly, ReadWrite }
+    public enum SpecAccess { ReadWrite }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class ExtensibleSpecAttribute : Attribute

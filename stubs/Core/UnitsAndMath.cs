@@ -31,21 +31,18 @@ namespace Melmedex.Core.Units
     /// <summary>The unit used for each quantity name.</summary>
     public class UnitSystem
     {
-        public static readonly UnitSystem SI = new("SI", "m", "m^3", "kg m^2");
-        public static readonly UnitSystem MillimetreKilogram = new("mm-kg", "mm", "mm^3", "kg mm^2");
+        public static readonly UnitSystem SI = new("m", "m^3", "kg m^2");
+        public static readonly UnitSystem MillimetreKilogram = new("mm", "mm^3", "kg mm^2");
 
         private readonly Dictionary<string, string> _units;
 
-        public UnitSystem(string name, string length, string volume, string momentOfInertia)
+        public UnitSystem(string length, string volume, string momentOfInertia)
         {
-            Name = name;
             _units = new Dictionary<string, string>
             {
                 { "Length", length }, { "Volume", volume }, { "Moment of Inertia of Mass", momentOfInertia }, { "Angle", "radian" }
             };
         }
-
-        public string Name { get; }
 
         public string GetUnit(string quantityName) => _units[quantityName];
     }
@@ -75,9 +72,9 @@ namespace Melmedex.Libraries.MathObjects
             Z = z;
         }
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
 
         public double[] VectorToArray() => new[] { X, Y, Z };
 
@@ -174,11 +171,6 @@ namespace Melmedex.Libraries.MathObjects
         public double[] GetTranslationArray() => new[] { _m[0, 3], _m[1, 3], _m[2, 3] };
 
         public Vector3D GetAxis(int column) => new(_m[0, column], _m[1, column], _m[2, column]);
-
-        public Vector3D TransformPoint(Vector3D p) => new(
-            _m[0, 0] * p.X + _m[0, 1] * p.Y + _m[0, 2] * p.Z + _m[0, 3],
-            _m[1, 0] * p.X + _m[1, 1] * p.Y + _m[1, 2] * p.Z + _m[1, 3],
-            _m[2, 0] * p.X + _m[2, 1] * p.Y + _m[2, 2] * p.Z + _m[2, 3]);
 
         /// <summary>Inverse of a rigid transform.</summary>
         public Transform4x4 Inverse()

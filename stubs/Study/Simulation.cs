@@ -211,7 +211,7 @@ namespace Melmedex.Study.Core.Objects
 
 namespace Melmedex.Study.Core.State
 {
-    public enum StateMessageLevel { Info, Warning, Error }
+    public enum StateMessageLevel { Error }
 
     public class PropertyMessage
     {

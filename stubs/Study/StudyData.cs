@@ -226,9 +226,9 @@ namespace Melmedex.Study.Core.ReferenceManager.Contracts
 
 namespace Melmedex.Study.Core.ReferenceManager.Contracts.Enums
 {
-    public enum RecursionLevel { None, UnlimitedSameTypeRef }
+    public enum RecursionLevel { UnlimitedSameTypeRef }
 
-    public enum WrappedTopologyType { Body, Face, Edge, Vertex }
+    public enum WrappedTopologyType { Body }
 }
 
 namespace Melmedex.Study.Core.ExtensionMethods
