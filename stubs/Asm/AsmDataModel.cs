@@ -15,11 +15,11 @@ namespace Melmedex.Study.Asm.DataModel
 {
     public class MechanicalPhysicsOptions : UserObject
     {
-        public string IdealizationType { get; set; } = "Solid";
-        public string ModeledAs { get; set; } = "Flexible";
+        public string IdealizationType { get; set; }
+        public string ModeledAs { get; set; }
         public LocationSet Location { get; set; } = new();
         public ReferenceFrame RelativeTo { get; set; }
-        public string Stiffness { get; set; } = "Full";
+        public string Stiffness { get; set; }
     }
 }
 
@@ -136,7 +136,7 @@ namespace Melmedex.Study.Asm.DataModel.Connections
 
     public class ContactBehavior : UserObject
     {
-        public string ContactType { get; set; } = "Bonded";
+        public string ContactType { get; set; }
     }
 
     public class Contact : UserObject
@@ -144,7 +144,7 @@ namespace Melmedex.Study.Asm.DataModel.Connections
         public UserObject Behavior { get; set; }
         public LocationSet Location1 { get; set; } = new();
         public LocationSet Location2 { get; set; } = new();
-        public string CreationMode { get; set; } = "Manual";
+        public string CreationMode { get; set; }
     }
 
     public class InterfaceGenerator : UserObject
@@ -194,7 +194,7 @@ namespace Melmedex.Study.Asm.DataModel.BoundaryConditions.Constraints
     public class Support : Constraint
     {
         public ReferenceFrame RelativeTo { get; set; }
-        public string SupportType { get; set; } = "Fixed";
+        public string SupportType { get; set; }
         public List<string> FixedDOFs { get; set; } = new(Connections.JointDegreesOfFreedom.All);
     }
 

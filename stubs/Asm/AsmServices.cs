@@ -31,8 +31,7 @@ namespace Melmedex.Study.Asm.Services.Utilities
 
         public static LocationData CreateLocationData(IExecutionScope executionScope, LocationSet location) => new()
         {
-            References = location.References.Select(reference => reference.CreateReferenceData(executionScope)).ToList(),
-            IsGround = location.IsGround
+            References = location.References.Select(reference => reference.CreateReferenceData(executionScope)).ToList()
         };
 
         public static ReferenceFrameData CreateReferenceFrameData(ReferenceFrame frame) => frame == null ? null : new ReferenceFrameData

@@ -79,7 +79,6 @@ namespace Melmedex.Asm.Services.DataTransferObjects.Common
     public class LocationData
     {
         public List<ReferenceData> References { get; set; } = new();
-        public bool IsGround { get; set; }
     }
 
     public class QuantityData

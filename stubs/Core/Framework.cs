@@ -45,7 +45,7 @@ namespace Melmedex.Core.Events
 
         public void Publish(IEvent eventInfo)
         {
-            foreach (var (observer, filter) in _subscriptions.ToList().Where(s => s.Filter.IsMatch(eventInfo)))
+            foreach (var (observer, filter) in _subscriptions.Where(s => s.Filter.IsMatch(eventInfo)))
             {
                 observer.Receive(eventInfo);
             }

@@ -9,8 +9,7 @@ namespace Melmedex.Core.Units
     {
         private static readonly Dictionary<string, double> ToBase = new()
         {
-            { "m", 1 }, { "mm", 1e-3 }, { "radian", 1 }, { "degree", Math.PI / 180 },
-            { "m^3", 1 }, { "mm^3", 1e-9 }, { "kg m^2", 1 }, { "kg mm^2", 1e-6 }
+            { "m", 1 }, { "mm", 1e-3 }, { "radian", 1 }, { "degree", Math.PI / 180 }
         };
 
         public Quantity(double value, string unit)

@@ -143,7 +143,7 @@ namespace Melmedex.Study.Core.Objects
 
         public string DisplayText => Name ?? GetType().Name;
 
-        public UserObject Parent { get; internal set; }
+        internal UserObject Parent { get; set; }
 
         internal List<UserObject> Children { get; } = new();
 
@@ -295,7 +295,7 @@ namespace Melmedex.Study.Core.State
         public List<PropertyMessage> GetValidityMessages(UserObject item)
         {
             var state = new ValidityState();
-            foreach (var (when, then) in ValidityRules.ToList().Where(rule => rule.When(item)))
+            foreach (var (when, then) in ValidityRules.Where(rule => rule.When(item)))
             {
                 then(item, state);
             }
@@ -305,7 +305,7 @@ namespace Melmedex.Study.Core.State
         internal void FirePropertyModified(UserObject item, string propertyName)
         {
             var args = new PropertyModifiedPredicateArgs { Item = item, PropertyName = propertyName };
-            foreach (var (when, then) in PropertyModifiedRules.ToList().Where(rule => rule.When(args)))
+            foreach (var (when, then) in PropertyModifiedRules.Where(rule => rule.When(args)))
             {
                 then(new UserObjectRuleArgs { Item = item });
             }
@@ -313,7 +313,7 @@ namespace Melmedex.Study.Core.State
 
         internal void RunObjectRules(RuleList<UserObject, Action<UserObjectWithTagsRuleArgs>> rules, UserObject item)
         {
-            foreach (var (when, then) in rules.ToList().Where(rule => rule.When(item)))
+            foreach (var (when, then) in rules.Where(rule => rule.When(item)))
             {
                 then(new UserObjectWithTagsRuleArgs { Item = item });
             }
