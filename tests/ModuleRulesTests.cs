@@ -118,6 +118,12 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             Assert.False(builder.Manager.EnableJointConfiguration);
 
             builder.Manager.EnableJointConfiguration = true;
+            builder.Study.Add(new Displacement { Location = new LocationSet(builder.Parts[1]) }, builder.Physics);
+            Assert.False(builder.Manager.EnableJointConfiguration);
+            builder.Manager.EnableJointConfiguration = true;
+            Assert.True(solver.IsInteractiveKinematicsEnabled);
+
+            builder.Manager.EnableJointConfiguration = true;
             builder.Study.Delete(builder.Physics);
             Assert.False(solver.IsInteractiveKinematicsEnabled);
             Assert.False(solver.ApplyJointRotation(joint.DatabaseId.ToString(), new Quantity(1, "radian"), "Rotation Z"));

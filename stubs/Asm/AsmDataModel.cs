@@ -10,6 +10,7 @@ using Melmedex.Study.Core.Common;
 using Melmedex.Study.Core.Common.ReferenceFrames;
 using Melmedex.Study.Core.MathObjects;
 using Melmedex.Study.Core.Objects;
+using Melmedex.Study.Core.Specs;
 
 namespace Melmedex.Study.Asm.DataModel
 {
@@ -199,6 +200,7 @@ namespace Melmedex.Study.Asm.DataModel.BoundaryConditions.Constraints
     }
 
     /// <summary>Components given individually; a null component is free.</summary>
+    [ExtensionForBehaviors(typeof(Displacement))]
     public class TranslationRotation : ExtensionObject
     {
         public Expression<Quantity> TranslationX { get; set; }

@@ -54,7 +54,7 @@ namespace Melmedex.Study.Core
 
         public PersistentId GetPersistentId(DataReference reference) => new() { Id = $"UO-{reference.DatabaseId:D6}" };
 
-        /// <summary>Adds an object under a parent (or at the root), attaching the extensions declared for its type.</summary>
+        /// <summary>Adds an object under a parent (or at the root), attaching the extensions declared for its type that it lacks.</summary>
         public T Add<T>(T item, UserObject parent = null) where T : UserObject
         {
             item.DatabaseId = _nextId++;
@@ -63,7 +63,7 @@ namespace Melmedex.Study.Core
             parent?.Children.Add(item);
             _objects[item.DatabaseId] = item;
 
-            foreach (var extensionType in ExtensionTypesFor(item.GetType()))
+            foreach (var extensionType in ExtensionTypesFor(item.GetType()).Where(t => !item.GetAllExtensions().ContainsKey(t.Name)))
             {
                 item.AddExtensionObject(extensionType.Name, (ExtensionObject)Activator.CreateInstance(extensionType));
             }
