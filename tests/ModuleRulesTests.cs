@@ -124,6 +124,9 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             Assert.True(solver.IsInteractiveKinematicsEnabled);
 
             builder.Manager.EnableJointConfiguration = true;
+            Assert.True(builder.Manager.EnableJointConfiguration);
+            builder.Study.Delete(builder.Study.Add(new PhysicsDefinition { InputModel = builder.Model }));
+            Assert.True(solver.IsInteractiveKinematicsEnabled);
             builder.Study.Delete(builder.Physics);
             Assert.False(solver.IsInteractiveKinematicsEnabled);
             Assert.False(solver.ApplyJointRotation(joint.DatabaseId.ToString(), new Quantity(1, "radian"), "Rotation Z"));

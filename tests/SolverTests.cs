@@ -119,6 +119,13 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
 
             StudyBuilder.Controls(slider).TranslationX = new Quantity(0, "mm");
             Assert.Empty(builder.Study.StateProvider.GetValidityMessages(slider));
+
+            var spherical = builder.AddJoint(JointType.Spherical, null, 2);
+            builder.AddSupport(2);
+            builder.Manager.EnableJointConfiguration = true;
+            StudyBuilder.Controls(spherical).RotationY = new Quantity(0.1, "radian");
+            message = Assert.Single(builder.Study.StateProvider.GetValidityMessages(spherical));
+            Assert.Equal(("RotateY", "Rotation Y for the joint is invalid."), (message.PropertyName, message.Message.Text));
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             var behavior = Study.Add(new JointBehavior { JointType = type }, Physics);
             if (generalDofs != null)
             {
-                behavior.AddExtensionObject(nameof(GeneralJoint), new GeneralJoint { JointDOFs = generalDofs });
+                behavior.GetExtensionByType<GeneralJoint>().JointDOFs = generalDofs;
             }
 
             var frame = Study.Add(new ReferenceFrame { Origin = origin ?? new Vector3D() }, Physics);

@@ -78,6 +78,7 @@ namespace Melmedex.Study.Asm.DataModel.Connections
         public GeneralJointRotation Rotation { get; set; }
     }
 
+    [ExtensionForBehaviors(typeof(JointBehavior))]
     public class GeneralJoint : ExtensionObject
     {
         public GeneralJointDOFs JointDOFs { get; set; } = new();

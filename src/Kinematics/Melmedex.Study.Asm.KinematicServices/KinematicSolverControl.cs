@@ -107,7 +107,7 @@ namespace Melmedex.Study.Asm.KinematicServices
         /// <param name="executionScope">The execution scope containing all necessary physics objects.</param>
         public void InteractiveJointConfigurationInitialisation(IExecutionScope executionScope)
         {
-            if (IsInteractiveKinematicsEnabled)
+            if (IsInteractiveKinematicsEnabled && _solverSettings != executionScope.GetSolverSettings())
             {
                 DisableInteractiveKinematics(_solverSettings);
             }

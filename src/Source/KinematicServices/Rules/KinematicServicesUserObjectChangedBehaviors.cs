@@ -276,7 +276,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         ApplyInteractiveJointRotation(joint, 
           extension.RotationX,
           extension.RotationY,
-          extension.RotationZ);
+          extension.RotationZ, "Rotation X");
         return;
       }
 
@@ -309,7 +309,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         ApplyInteractiveJointRotation(joint, 
           extension.RotationX,
           extension.RotationY,
-          extension.RotationZ);
+          extension.RotationZ, "Rotation Y");
         return;
       }
 
@@ -342,7 +342,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         ApplyInteractiveJointRotation(joint, 
           extension.RotationX,
           extension.RotationY,
-          extension.RotationZ);
+          extension.RotationZ, "Rotation Z");
         return;
       }
 
@@ -387,7 +387,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
     /// Apply the changed joint rotations
     /// </summary>
     private static void ApplyInteractiveJointRotation(Joint joint, Quantity angleX,
-      Quantity angleY, Quantity angleZ)
+      Quantity angleY, Quantity angleZ, string dofName)
     {
       var solverControl = KinematicSolverControl.Instance();
       if (solverControl.IsJointResetInProgress)
@@ -416,7 +416,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
       }
 
       _interactiveJointControlExtensionUpdateInProgress = true;
-      solverControl.UpdateInteractiveJointControlExtensions(joint, ok, "Uninitialized");
+      solverControl.UpdateInteractiveJointControlExtensions(joint, ok, ok ? "Uninitialized" : dofName);
       _interactiveJointControlExtensionUpdateInProgress = false;
     }
     
@@ -431,9 +431,9 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         return;
       }
 
-      // If the physics definition containing interactive joint manager extension is removed,
+      // If the physics definition whose interactive joint configuration is enabled is removed,
       // all data has to be cleared from solver control.
-      if (physics.GetExtensionByType<InteractiveJointManagerExtension>() == null)
+      if (!(physics.GetExtensionByType<InteractiveJointManagerExtension>() is { EnableJointConfiguration: true }))
       {
         return;
       }
