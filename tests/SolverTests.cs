@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using Melmedex.Core.Units;
 using Melmedex.Libraries.MathObjects;
+using Melmedex.Study.Asm.DataModel;
 using Melmedex.Study.Asm.DataModel.Connections;
+using Melmedex.Study.Core.Common;
 using Melmedex.Study.Core.MathObjects;
 using Xunit;
 
@@ -20,6 +22,8 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
         public void TurningConfigurationOnZeroesJointsAndRecordsPartTransforms()
         {
             var builder = new StudyBuilder();
+            builder.Physics.GetObjects<MechanicalPhysicsOptions>().Single().Location.References.RemoveAt(1);
+            builder.Study.Add(new MechanicalPhysicsOptions { Location = new LocationSet(builder.Parts[1]) }, builder.Physics);
             var slider = builder.AddJoint(JointType.Slider, null, 2);
             StudyBuilder.Controls(slider).TranslationX = new Quantity(0.3, "m");
             Assert.False(StudyBuilder.Controls(slider).IsDOFvalid("Translation X"));

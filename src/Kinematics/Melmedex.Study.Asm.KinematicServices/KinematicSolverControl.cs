@@ -331,7 +331,8 @@ namespace Melmedex.Study.Asm.KinematicServices
             }
 
             var scope = solverSettings.GetExecutionScope();
-            foreach (ModelComponent modelComponent in AsmReferenceHelper.GetAssociatedParts(mechPhysics, scope))
+            foreach (ModelComponent modelComponent in solverSettings.GetSolution().GetChildObjects<MechanicalPhysicsOptions>(GetObjectsFlags.Recursive)
+                .SelectMany(physicsOptions => AsmReferenceHelper.GetAssociatedParts(physicsOptions, scope)))
             {
                 IWrapReference iwr = modelComponent.Reference;
                 Transform4x4 testOriginalTransform = _api.GetSolverPartInitialTransform(modelComponent.Reference.CreateReferenceData(scope));
