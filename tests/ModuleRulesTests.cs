@@ -60,6 +60,10 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             builder.Manager.EnableJointConfiguration = false;
             Assert.Empty(VisibleDofs(builder, revolute));
             Assert.True(builder.Study.StateProvider.IsPropertyReadOnly(revolute, $"{nameof(InteractiveJointControlExtension)}.RotationZ"));
+
+            var outsidePhysics = builder.Study.Add(new Joint { Behavior = revolute.Behavior });
+            Assert.Empty(VisibleDofs(builder, outsidePhysics));
+            Assert.True(builder.Study.StateProvider.IsPropertyReadOnly(outsidePhysics, $"{nameof(InteractiveJointControlExtension)}.RotationZ"));
         }
 
         [Fact]
@@ -76,6 +80,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             var message = Assert.Single(builder.Study.StateProvider.GetValidityMessages(joint));
             Assert.Equal("RotateZ", message.PropertyName);
             Assert.Equal("Enter a rotation of less than one revolution.", message.Message.Text);
+            Assert.Empty(builder.Study.StateProvider.GetValidityMessages(builder.Study.Add(new Joint { Behavior = joint.Behavior })));
         }
 
         [Fact]
@@ -112,6 +117,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Tests
             joint.Location2 = joint.Location2;
             Assert.False(builder.Manager.EnableJointConfiguration);
             Assert.False(solver.IsInteractiveKinematicsEnabled);
+            builder.Study.Add(new Joint()).Location2 = joint.Location2;
 
             builder.Manager.EnableJointConfiguration = true;
             builder.AddSupport(2);

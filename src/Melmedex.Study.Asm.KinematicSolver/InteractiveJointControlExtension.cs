@@ -33,7 +33,7 @@ namespace Melmedex.Study.Asm.KinematicServices
         {
             get
             {
-                var phDef = ((Joint)ExtendedObject).GetExecutionScope().GetSolution();
+                var phDef = ((Joint)ExtendedObject).GetExecutionScope()?.GetSolution();
                 if (phDef == null)
                 {
                     return false;

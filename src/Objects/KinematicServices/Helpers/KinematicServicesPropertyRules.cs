@@ -121,7 +121,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
                 return true;
             }
 
-            var solution = joint.GetExecutionScope().GetSolution();
+            var solution = joint.GetExecutionScope()?.GetSolution();
             if (solution == null)
             {
                 return true;

@@ -483,7 +483,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
 
     private static void ResetEnableJointConfigurationFlag(IExecutionScope iExecutionScope)
     {
-      var physics = iExecutionScope.GetSolution();
+      var physics = iExecutionScope?.GetSolution();
 
       if (physics == null)
       {
