@@ -39,10 +39,10 @@ namespace Melmedex.Study.Asm.KinematicServices
                     return false;
                 }
 
-                var mObj = phDef.GetExtensionByType<InteractiveJointManagerExtension>();
+                var jointManagerExtension = phDef.GetExtensionByType<InteractiveJointManagerExtension>();
 
 
-                return mObj is { EnableJointConfiguration: true };
+                return jointManagerExtension is { EnableJointConfiguration: true };
             }
         }
 

@@ -335,11 +335,11 @@ namespace Melmedex.Study.Asm.KinematicServices
                 .SelectMany(physicsOptions => AsmReferenceHelper.GetAssociatedParts(physicsOptions, scope)))
             {
                 IWrapReference iwr = modelComponent.Reference;
-                Transform4x4 testOriginalTransform = _api.GetSolverPartInitialTransform(modelComponent.Reference.CreateReferenceData(scope));
+                Transform4x4 originalTransform = _api.GetSolverPartInitialTransform(modelComponent.Reference.CreateReferenceData(scope));
                 var simPartRef = iwr as IWrapGeometryReference;
                 interactivePartTransform.GeneratePartTransformExtension(simPartRef.PartId,
                   modelComponent.GetCurrentTransform(),
-                  testOriginalTransform);
+                  originalTransform);
             }
         }
 
@@ -374,7 +374,7 @@ namespace Melmedex.Study.Asm.KinematicServices
                 interactivePartTransformExtension.Origin = new Point3DUnited("m", newTransform.GetTranslationArray());
                 newTransform.RetrieveQuaternionAndTranslation(out var translation, out var quaternion);
                 interactivePartTransformExtension.Quaternion = quaternion.GetComponents();
-                DebugLogWriter("UpdateBodyPositionAndOrientation partId={0}, DW={1}, DX={2}, DY={3}, DY={4}, X={5}, Y={6}, Z={7}",
+                DebugLogWriter("UpdateBodyPositionAndOrientation partId={0}, DW={1}, DX={2}, DY={3}, DZ={4}, X={5}, Y={6}, Z={7}",
                   partId,
                   quaternion.DW,
                   quaternion.DX,
@@ -441,8 +441,8 @@ namespace Melmedex.Study.Asm.KinematicServices
         /// <returns>The last valid location of the joint in the user length unit</returns>
         public Point3DUnited GetLastValidJointLocation(string jointId)
         {
-            Point3D theLocation = _api.GetLastValidJointLocation(jointId);
-            var point3d = new Point3DUnited(UnitsManager.GetUserUnitForQuantity("Length"), theLocation.ToVector());
+            Point3D location = _api.GetLastValidJointLocation(jointId);
+            var point3d = new Point3DUnited(UnitsManager.GetUserUnitForQuantity("Length"), location.ToVector());
             return point3d;
         }
 

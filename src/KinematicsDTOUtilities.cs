@@ -462,8 +462,8 @@ namespace Melmedex.Study.Asm.KinematicServices
 
                     foreach (var dof in fixedDOFs)
                     {
-                        DegreeOfFreedom storyDegreeOfFreedom = (DegreeOfFreedom)Enum.Parse(typeof(DegreeOfFreedom), dof.Replace(" ", ""));
-                        supportData.FixedDOFs.Add(storyDegreeOfFreedom);
+                        DegreeOfFreedom degreeOfFreedom = (DegreeOfFreedom)Enum.Parse(typeof(DegreeOfFreedom), dof.Replace(" ", ""));
+                        supportData.FixedDOFs.Add(degreeOfFreedom);
                     }
 
                     constraintDatas.Add(supportData.Id, supportData);
@@ -472,58 +472,58 @@ namespace Melmedex.Study.Asm.KinematicServices
 
                 if(constraintObj is Displacement)
                 {
-                    var displacmentData = new DisplacementData();
-                    displacmentData.Id = constraintObj.DatabaseId;
-                    displacmentData.DisplayText = constraintObj.DisplayText;
-                    displacmentData.Location = DTOConversionUtilities.CreateLocationData(constraintObj.GetExecutionScope(), constraintObj.Location);
+                    var displacementData = new DisplacementData();
+                    displacementData.Id = constraintObj.DatabaseId;
+                    displacementData.DisplayText = constraintObj.DisplayText;
+                    displacementData.Location = DTOConversionUtilities.CreateLocationData(constraintObj.GetExecutionScope(), constraintObj.Location);
 
-                    var displacment = constraintObj as Displacement;
-                    displacmentData.Specify = displacment.Specify;
-                    displacmentData.ReferenceFrame = DTOConversionUtilities.CreateReferenceFrameData(displacment.GetReferenceFrame(0));
+                    var displacement = constraintObj as Displacement;
+                    displacementData.Specify = displacement.Specify;
+                    displacementData.ReferenceFrame = DTOConversionUtilities.CreateReferenceFrameData(displacement.GetReferenceFrame(0));
 
 
-                    if (displacmentData.Specify == DisplacementType.Individual) {
-                        var translationRotationExtension = displacment.GetExtensionByType<TranslationRotation>();
+                    if (displacementData.Specify == DisplacementType.Individual) {
+                        var translationRotationExtension = displacement.GetExtensionByType<TranslationRotation>();
                         if (translationRotationExtension.Contains("Translation X") && translationRotationExtension.IsFree("Translation X") == false)
                         {
-                            displacmentData.TranslationX = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationX);
+                            displacementData.TranslationX = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationX);
                         }
                         if (translationRotationExtension.Contains("Translation Y") && translationRotationExtension.IsFree("Translation Y") == false)
                         {
-                            displacmentData.TranslationY = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationY);
+                            displacementData.TranslationY = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationY);
                         }
                         if (translationRotationExtension.Contains("Translation Z") && translationRotationExtension.IsFree("Translation Z") == false)
                         {
-                            displacmentData.TranslationZ = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationZ);
+                            displacementData.TranslationZ = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.TranslationZ);
                         }
                         if (translationRotationExtension.Contains("Rotation X") && translationRotationExtension.IsFree("Rotation X") == false)
                         {
-                            displacmentData.RotationX = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationX);
+                            displacementData.RotationX = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationX);
                         }
                         if (translationRotationExtension.Contains("Rotation Y") && translationRotationExtension.IsFree("Rotation Y") == false)
                         {
-                            displacmentData.RotationY = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationY);
+                            displacementData.RotationY = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationY);
                         }
                         if (translationRotationExtension.Contains("Rotation Z") && translationRotationExtension.IsFree("Rotation Z") == false)
                         {
-                            displacmentData.RotationZ = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationZ);
+                            displacementData.RotationZ = DTOConversionUtilities.CreateExpressionData(translationRotationExtension.RotationZ);
                         }
                     }
                     else {
-                        var displacementByVectorExtension = displacment.GetExtensionByType<DisplacementByVector>();
-                            displacmentData.Vector = DTOConversionUtilities.CreateVectorData(displacementByVectorExtension);
+                        var displacementByVectorExtension = displacement.GetExtensionByType<DisplacementByVector>();
+                            displacementData.Vector = DTOConversionUtilities.CreateVectorData(displacementByVectorExtension);
                     }
                     
                                         
-                    displacmentData.IsAngular = displacment.IsAngular();
-                    if (displacment.AppliedRemotely)
+                    displacementData.IsAngular = displacement.IsAngular();
+                    if (displacement.AppliedRemotely)
                     {
-                        displacmentData.AppliedRemotely = displacment.AppliedRemotely;
-                        displacmentData.OriginatingPoint = DTOConversionUtilities.CreateOriginatingPointData(displacment as ISupportRemoteApplication );
+                        displacementData.AppliedRemotely = displacement.AppliedRemotely;
+                        displacementData.OriginatingPoint = DTOConversionUtilities.CreateOriginatingPointData(displacement as ISupportRemoteApplication );
                     }
 
-                    SetUpConstraintStatus(displacment as Constraint, displacmentData);
-                    constraintDatas.Add(displacmentData.Id, displacmentData);
+                    SetUpConstraintStatus(displacement as Constraint, displacementData);
+                    constraintDatas.Add(displacementData.Id, displacementData);
 
                 }
             }
@@ -649,14 +649,14 @@ namespace Melmedex.Study.Asm.KinematicServices
                     if (subMaterialModel is Density)
                     {
                         var density = subMaterialModel as Density;
-                        CreateAndMaterialPropertyData(materialAssignmentData, GetFieldName("Density"), density.Magnitude);
+                        CreateAndAddMaterialPropertyData(materialAssignmentData, GetFieldName("Density"), density.Magnitude);
                     }
                 }
             }
 
         }
 
-        private static void CreateAndMaterialPropertyData(MaterialAssignmentData materialAssignmentData, string propertyName, Expression<Quantity> propertyValue)
+        private static void CreateAndAddMaterialPropertyData(MaterialAssignmentData materialAssignmentData, string propertyName, Expression<Quantity> propertyValue)
         {
             var propertyValueData = DTOConversionUtilities.CreateExpressionData(propertyValue);
             var materialPropertyData = new MaterialPropertyData();
