@@ -203,9 +203,7 @@ namespace Melmedex.Study.Asm.KinematicServices
                 return false;
             }
 
-            double angleValue = angle.Value;
-            string angularUnit = angle.Unit;
-            return _api.ApplyJointRotation(jointId, angleValue, angularUnit, dofName);
+            return _api.ApplyJointRotation(jointId, angle.Value, angle.Unit, dofName);
         }
 
         /// <summary>
@@ -334,9 +332,8 @@ namespace Melmedex.Study.Asm.KinematicServices
             foreach (ModelComponent modelComponent in solverSettings.GetSolution().GetChildObjects<MechanicalPhysicsOptions>(GetObjectsFlags.Recursive)
                 .SelectMany(physicsOptions => AsmReferenceHelper.GetAssociatedParts(physicsOptions, scope)))
             {
-                IWrapReference iwr = modelComponent.Reference;
                 Transform4x4 originalTransform = _api.GetSolverPartInitialTransform(modelComponent.Reference.CreateReferenceData(scope));
-                var simPartRef = iwr as IWrapGeometryReference;
+                var simPartRef = modelComponent.Reference as IWrapGeometryReference;
                 interactivePartTransform.GeneratePartTransformExtension(simPartRef.PartId,
                   modelComponent.GetCurrentTransform(),
                   originalTransform);
@@ -349,8 +346,7 @@ namespace Melmedex.Study.Asm.KinematicServices
         /// <returns>Dictionary of Body.Id (key) and Tranform information</returns>
         public Dictionary<ulong, Transform4x4> GetPartTransforms()
         {
-            var testTransforms = _api.GetPartTransforms();
-            return testTransforms;
+            return _api.GetPartTransforms();
         }
 
         /// <summary>
@@ -442,8 +438,7 @@ namespace Melmedex.Study.Asm.KinematicServices
         public Point3DUnited GetLastValidJointLocation(string jointId)
         {
             Point3D location = _api.GetLastValidJointLocation(jointId);
-            var point3d = new Point3DUnited(UnitsManager.GetUserUnitForQuantity("Length"), location.ToVector());
-            return point3d;
+            return new Point3DUnited(UnitsManager.GetUserUnitForQuantity("Length"), location.ToVector());
         }
 
         /// <summary>

@@ -65,18 +65,10 @@ namespace Melmedex.Study.Asm.KinematicServices
             }
 
             physicsDataContracts.Joints = jointDatas;
-            var constraintDatas = CollectConstraintDatas(userObjects);
-          
-            physicsDataContracts.Constraints = constraintDatas;
-
-            var materialAssignmentDatas= CollectMaterialAssignmentDatas(userObjects);
-            physicsDataContracts.MaterialAssignments = materialAssignmentDatas;            
-
-            var referenceFrameDatas = CollectReferenceFrameDto(userObjects);
-            physicsDataContracts.ReferenceFrames = referenceFrameDatas;
-
-            var bodyDatas = CollectKinematicBodyDto(userObjects);
-            physicsDataContracts.BodyDatas = bodyDatas;
+            physicsDataContracts.Constraints = CollectConstraintDatas(userObjects);
+            physicsDataContracts.MaterialAssignments = CollectMaterialAssignmentDatas(userObjects);
+            physicsDataContracts.ReferenceFrames = CollectReferenceFrameDto(userObjects);
+            physicsDataContracts.BodyDatas = CollectKinematicBodyDto(userObjects);
 
             return physicsDataContracts;
         }
@@ -455,7 +447,7 @@ namespace Melmedex.Study.Asm.KinematicServices
 
                     supportData.SupportType = support.SupportType;
 
-                    SetUpConstraintStatus(support as Constraint, supportData);
+                    SetUpConstraintStatus(support, supportData);
 
                     supportData.FixedDOFs = new List<DegreeOfFreedom>();
                     var fixedDOFs = support.FixedDOFs;
@@ -522,7 +514,7 @@ namespace Melmedex.Study.Asm.KinematicServices
                         displacementData.OriginatingPoint = DTOConversionUtilities.CreateOriginatingPointData(displacement as ISupportRemoteApplication );
                     }
 
-                    SetUpConstraintStatus(displacement as Constraint, displacementData);
+                    SetUpConstraintStatus(displacement, displacementData);
                     constraintDatas.Add(displacementData.Id, displacementData);
 
                 }
@@ -591,8 +583,7 @@ namespace Melmedex.Study.Asm.KinematicServices
                 return string.Empty;
 
             DataReference dataRef = materialAssignment.Material.GetDataReference();
-            string id = CurrentContext.AsQueryContext.Project.GetPersistentId(dataRef).Id;
-            return id;
+            return CurrentContext.AsQueryContext.Project.GetPersistentId(dataRef).Id;
         }
 
         public static Dictionary<int,MaterialAssignmentData> CollectMaterialAssignmentDatas(IEnumerable<UserObject> userObjects)

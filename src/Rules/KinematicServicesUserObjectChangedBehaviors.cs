@@ -280,8 +280,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         return;
       }
 
-      var angleX = extension.RotationX;
-      ApplyInteractiveJointRotation(joint, angleX, "Rotation X");
+      ApplyInteractiveJointRotation(joint, extension.RotationX, "Rotation X");
     }
 
     private static void ApplyInteractiveJointRotationY(UserObjectRuleArgs ruleArgs)
@@ -313,8 +312,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         return;
       }
 
-      var angleY = extension.RotationY;
-      ApplyInteractiveJointRotation(joint, angleY, "Rotation Y");
+      ApplyInteractiveJointRotation(joint, extension.RotationY, "Rotation Y");
     }
 
     private static void ApplyInteractiveJointRotationZ(UserObjectRuleArgs ruleArgs)
@@ -346,8 +344,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         return;
       }
 
-      var angleZ = extension.RotationZ;
-      ApplyInteractiveJointRotation(joint, angleZ, "Rotation Z");
+      ApplyInteractiveJointRotation(joint, extension.RotationZ, "Rotation Z");
     }
 
     /// <summary>
@@ -450,7 +447,7 @@ namespace Melmedex.Study.Asm.KinematicServices.Rules
         return;
       }
 
-      ResetEnableJointConfigurationFlag(((UserObject)joint).GetExecutionScope());
+      ResetEnableJointConfigurationFlag(joint.GetExecutionScope());
     }
 
     /// <summary>
